@@ -171,7 +171,7 @@ namespace LanraNor.Sharepoint.MSI.Fixer
         }
         static Version GetVersionFromPath(string path)
         {
-            string[] parts = path.Split('\\');
+            string[] parts = path.Split('\\', '/');
             foreach (string s in parts)
             {
                 if (s.StartsWith("v"))
@@ -187,7 +187,7 @@ namespace LanraNor.Sharepoint.MSI.Fixer
         {
             Console.WriteLine("Opening the MSI File: {0}", _msiFileName);
             Console.WriteLine(); 
-            Type typeFromProgID = Type.GetTypeFromProgID("WindowsInstaller.Installer");
+            Type typeFromProgID = typeof(WindowsInstaller.Installer);
             object instance = Activator.CreateInstance(typeFromProgID);
             _msiInstaller = (WindowsInstaller.Installer)instance;
             _msiDatabase = _msiInstaller.OpenDatabase(_msiFileName, MsiOpenDatabaseMode.msiOpenDatabaseModeTransact);
@@ -221,12 +221,12 @@ namespace LanraNor.Sharepoint.MSI.Fixer
                 int result = msiCAType & _msidbCustomActionTypeInScript;
                 if (result > 0)
                 {
-                    int modifiledMsiCAType = msiCAType - _msidbCustomActionTypeNoImpersonate;
+                    int modifiledMsiCAType = msiCAType & ~_msidbCustomActionTypeNoImpersonate;
                     Console.WriteLine("Updating the Custom Action with NO_IMPERSONATE bit set to off");
                     Console.WriteLine("Action: " + currentRecord.get_StringData(1));
                     Console.WriteLine("Type: " + currentRecord.get_IntegerData(2));
-                    Console.WriteLine("Target: " + currentRecord.get_StringData(3));
-                    Console.WriteLine("Source: " + currentRecord.get_StringData(4));
+                    Console.WriteLine("Target: " + currentRecord.get_StringData(4));
+                    Console.WriteLine("Source: " + currentRecord.get_StringData(3));
                     Console.WriteLine("Old Record Value: " + msiCAType);
                     Console.WriteLine("New Record Value: " + modifiledMsiCAType);
                     Console.WriteLine(); 
