@@ -24,7 +24,7 @@ namespace WindowsInstaller
         public Database OpenDatabase(string DatabasePath, object OpenMode)
         {
             // Transact is the only mode there is here
-            return new Database(Check(libmsi_database_new(UnixPath(DatabasePath), LIBMSI_DB_FLAGS_TRANSACT, null, ref error)));
+            return new Database(Released(Check(libmsi_database_new(UnixPath(DatabasePath), LIBMSI_DB_FLAGS_TRANSACT, null, ref error))));
         }
     }
 
@@ -39,7 +39,7 @@ namespace WindowsInstaller
 
         public View OpenView(string Sql)
         {
-            return new View(this, Sql, Check(libmsi_query_new(Handle, Sql, ref error)));
+            return new View(this, Sql, Released(Check(libmsi_query_new(Handle, Sql, ref error))));
         }
 
         public void Commit()
@@ -49,7 +49,7 @@ namespace WindowsInstaller
 
         public SummaryInfo get_SummaryInformation(int UpdateCount)
         {
-            return new SummaryInfo(Check(libmsi_summary_info_new(Handle, (uint)UpdateCount, ref error)));
+            return new SummaryInfo(Released(Check(libmsi_summary_info_new(Handle, (uint)UpdateCount, ref error))));
         }
     }
 
@@ -74,12 +74,8 @@ namespace WindowsInstaller
         public Record Fetch()
         {
             IntPtr record = libmsi_query_fetch(_query, ref error);
-            if (record == IntPtr.Zero)
-            {
-                error = IntPtr.Zero; // libmsi reports the end of the rows as an error
-                return null;
-            }
-            return new Record(Check(record));
+            Check(true); // after the last row: no record and no error
+            return record == IntPtr.Zero ? null : new Record(record);
         }
 
         // libmsi has no modify call: the fields the record changed go back to its row
@@ -124,7 +120,7 @@ namespace WindowsInstaller
             Func<List<uint>, string, string> columns = (fields, separator) =>
                 string.Join(separator, fields.ConvertAll(field => "`" + libmsi_record_get_string(names, field) + "` = ?"));
             string update = "UPDATE `" + table + "` SET " + columns(set, ", ") + " WHERE " + columns(where, " AND ");
-            IntPtr query = Check(libmsi_query_new(_database.Handle, update, ref error));
+            IntPtr query = Released(Check(libmsi_query_new(_database.Handle, update, ref error)));
             Check(libmsi_query_execute(query, values, ref error));
             Check(libmsi_query_close(query, ref error));
             Record.Changed.Clear();
@@ -235,11 +231,27 @@ namespace WindowsInstaller
             return result;
         }
 
+        // libmsi keeps a transaction in a temporary file beside the MSI until the database and all its
+        // queries are released, which the COM objects are when the process ends
+        private static readonly List<IntPtr> released = new List<IntPtr>();
+
+        static Libmsi()
+        {
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) => released.ForEach(g_object_unref);
+        }
+
+        internal static IntPtr Released(IntPtr handle)
+        {
+            released.Add(handle);
+            return handle;
+        }
+
         internal static string UnixPath(string path)
         {
             return path.Replace('\\', '/');
         }
 
+        [DllImport("libgobject-2.0.so.0")] internal static extern void g_object_unref(IntPtr instance);
         [DllImport(Library)] internal static extern IntPtr libmsi_database_new(string path, uint flags, string persist, ref IntPtr error);
         [DllImport(Library)] internal static extern bool libmsi_database_commit(IntPtr db, ref IntPtr error);
         [DllImport(Library)] internal static extern IntPtr libmsi_database_get_primary_keys(IntPtr db, string table, ref IntPtr error);

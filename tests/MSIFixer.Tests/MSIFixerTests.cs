@@ -10,7 +10,8 @@ public class MSIFixerTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    string MakeMsi(string template, string errorRows = "")
+    // without errorRows the MSI has no Error table
+    string MakeMsi(string template, string? errorRows = "")
     {
         Directory.CreateDirectory(Path.Combine(_dir, "Binary"));
         File.WriteAllText(Path.Combine(_dir, "Binary", "original.bin"), "original");
@@ -18,7 +19,8 @@ public class MSIFixerTests : IDisposable
             "DeferredCA\t3073\tInstallUtil\tManagedInstall\nFixedCA\t1025\tInstallUtil\tFixed\nImmediateCA\t1\tInstallUtil\tImmediate\n");
         File.WriteAllText(Path.Combine(_dir, "Error.idt"), "Error\tMessage\ni2\tL0\nError\tError\n" + errorRows);
         File.WriteAllText(Path.Combine(_dir, "Binary.idt"), "Name\tData\ns72\tv0\nBinary\tName\nInstallUtil\toriginal.bin\n");
-        Run("msibuild", "setup.msi", "-i", "CustomAction.idt", "-i", "Error.idt", "-i", "Binary.idt", "-s", "Setup", "Tests", template);
+        string[] tables = errorRows == null ? ["CustomAction", "Binary"] : ["CustomAction", "Error", "Binary"];
+        Run("msibuild", ["setup.msi", .. tables.SelectMany(table => new[] { "-i", table + ".idt" }), "-s", "Setup", "Tests", template]);
         return Path.Combine(_dir, "setup.msi");
     }
 
@@ -118,9 +120,10 @@ public class MSIFixerTests : IDisposable
     [InlineData(2, "The system cannot find the file specified.", "File Not Found: DIR/missing.msi", "DIR/missing.msi", "VS2010")]
     [InlineData(5, "Access is denied.", "No read and write persmissions to file: setup.msi", "setup.msi", "VS2010")]
     [InlineData(1, "Unspecified error.", "COMException", "DIR/notmsi.msi", "VS2010")]
-    public void BadArgumentsOrFilesShowTheMessageAndExitWithItsCode(int exitCode, string caption, string message, params string[] args)
+    [InlineData(1, "Unspecified error.", "COMException", "DIR/setup.msi", "VS2010")] // no Error table to insert into
+    public void BadArgumentsOrFilesShowTheMessageExitWithItsCodeAndLeaveTheMsiAsItWas(int exitCode, string caption, string message, params string[] args)
     {
-        MakeMsi("x64;1033");
+        MakeMsi("x64;1033", null);
         File.WriteAllText(Path.Combine(_dir, "notmsi.msi"), "not an MSI");
         using var process = StartMSIFixer(null, Array.ConvertAll(args, arg => arg.Replace("DIR", _dir)));
 
@@ -130,5 +133,6 @@ public class MSIFixerTests : IDisposable
         Assert.Equal(exitCode, exitCodeSeen);
         Assert.Contains(caption, output);
         Assert.Contains(message.Replace("DIR", _dir), output);
+        Assert.Contains("DeferredCA\t3073\t", Export("CustomAction"));
     }
 }
