@@ -209,10 +209,10 @@ namespace LanraNor.Sharepoint.MSI.Fixer
             Console.WriteLine("Updating MSI File by setting the NO_IMPERSONATE bit for all the custom actions", _msiFileName);
             Console.WriteLine(); 
             Console.WriteLine("Running SQL Query for Custom Actions in the CustomAction MSI table");
-            string sQLQuery = "SELECT `Action`, `Type`, `Source`, `Target` FROM `CustomAction`";
-            Console.WriteLine("SQLQuery: " + sQLQuery);
+            string sqlQuery = "SELECT `Action`, `Type`, `Source`, `Target` FROM `CustomAction`";
+            Console.WriteLine("SQLQuery: " + sqlQuery);
             Console.WriteLine(); 
-            WindowsInstaller.View view = _msiDatabase.OpenView(sQLQuery);
+            WindowsInstaller.View view = _msiDatabase.OpenView(sqlQuery);
             view.Execute(null);
             Record currentRecord = view.Fetch();
             while (currentRecord != null)
@@ -221,16 +221,16 @@ namespace LanraNor.Sharepoint.MSI.Fixer
                 int result = msiCAType & _msidbCustomActionTypeInScript;
                 if (result > 0)
                 {
-                    int modifiledMsiCAType = msiCAType & ~_msidbCustomActionTypeNoImpersonate;
+                    int modifiedMsiCAType = msiCAType & ~_msidbCustomActionTypeNoImpersonate;
                     Console.WriteLine("Updating the Custom Action with NO_IMPERSONATE bit set to off");
                     Console.WriteLine("Action: " + currentRecord.get_StringData(1));
                     Console.WriteLine("Type: " + currentRecord.get_IntegerData(2));
                     Console.WriteLine("Target: " + currentRecord.get_StringData(4));
                     Console.WriteLine("Source: " + currentRecord.get_StringData(3));
                     Console.WriteLine("Old Record Value: " + msiCAType);
-                    Console.WriteLine("New Record Value: " + modifiledMsiCAType);
+                    Console.WriteLine("New Record Value: " + modifiedMsiCAType);
                     Console.WriteLine(); 
-                    currentRecord.set_IntegerData(2, modifiledMsiCAType);
+                    currentRecord.set_IntegerData(2, modifiedMsiCAType);
                     view.Modify(MsiViewModify.msiViewModifyReplace, currentRecord);
                 }
                 currentRecord = view.Fetch();
@@ -259,9 +259,9 @@ namespace LanraNor.Sharepoint.MSI.Fixer
                 Console.WriteLine("InstallUtil: " + _installUtil64BitFileSpec);
                 Console.WriteLine();
                 Console.WriteLine("Running SQL Query for InstallUtil in the Binary MSI table");
-                string sQLQuery = "SELECT `Name`,`Data` FROM `Binary` where `Binary`.`Name` = 'InstallUtil'";
-                Console.WriteLine("SQLQuery: " + sQLQuery);
-                WindowsInstaller.View view = _msiDatabase.OpenView(sQLQuery);
+                string sqlQuery = "SELECT `Name`,`Data` FROM `Binary` where `Binary`.`Name` = 'InstallUtil'";
+                Console.WriteLine("SQLQuery: " + sqlQuery);
+                WindowsInstaller.View view = _msiDatabase.OpenView(sqlQuery);
                 view.Execute(null);
                 Record currentRecord = view.Fetch();
                 if (currentRecord != null)
@@ -289,9 +289,9 @@ namespace LanraNor.Sharepoint.MSI.Fixer
             Console.WriteLine("Updating MSI file with Error problems");
             Console.WriteLine(); 
             Console.WriteLine("Running SQL Query for CheckErrors in Error table");
-            string sQLQuery = "SELECT `Error`, `Message` from `Error` where `Error`=1001";
-            Console.WriteLine("SQLQuery: " + sQLQuery);
-            WindowsInstaller.View view = _msiDatabase.OpenView(sQLQuery);
+            string sqlQuery = "SELECT `Error`, `Message` from `Error` where `Error`=1001";
+            Console.WriteLine("SQLQuery: " + sqlQuery);
+            WindowsInstaller.View view = _msiDatabase.OpenView(sqlQuery);
             view.Execute(null);
             Record currentRecord = view.Fetch();
             if (currentRecord != null)
@@ -303,9 +303,9 @@ namespace LanraNor.Sharepoint.MSI.Fixer
             {
                 Console.WriteLine(); 
                 Console.WriteLine("Running SQL Query to insert Error Record in MSI for CheckErrors");
-                sQLQuery = "INSERT INTO `Error` (`Error`, `Message`) VALUES (1001, '[2]')";
-                Console.WriteLine("SQLQuery: " + sQLQuery);
-                view = _msiDatabase.OpenView(sQLQuery);
+                sqlQuery = "INSERT INTO `Error` (`Error`, `Message`) VALUES (1001, '[2]')";
+                Console.WriteLine("SQLQuery: " + sqlQuery);
+                view = _msiDatabase.OpenView(sqlQuery);
                 view.Execute(null);
             }
             else
@@ -326,8 +326,8 @@ namespace LanraNor.Sharepoint.MSI.Fixer
 
             try
             {
-                FileIOPermission f2 = new FileIOPermission(permissionAccess, path);
-                f2.Demand();
+                FileIOPermission permission = new FileIOPermission(permissionAccess, path);
+                permission.Demand();
                 isAllowed = true; // ok to go
             }
 
@@ -346,15 +346,15 @@ namespace LanraNor.Sharepoint.MSI.Fixer
                 if (_is64BitMsi == null)
                 {
                     _is64BitMsi = false;
-                    WindowsInstaller.SummaryInfo SummaryInfo = _msiDatabase.get_SummaryInformation(0);
-                    string SummaryProperty = SummaryInfo.get_Property((int)PID.PID_TEMPLATE) as System.String;
-                    if (!string.IsNullOrEmpty(SummaryProperty))
+                    WindowsInstaller.SummaryInfo summaryInfo = _msiDatabase.get_SummaryInformation(0);
+                    string template = summaryInfo.get_Property((int)PID.PID_TEMPLATE) as System.String;
+                    if (!string.IsNullOrEmpty(template))
                     {
-                        string[] Platform = SummaryProperty.Split(';');
-                        Platforms platformEnum = (Platforms)Enum.Parse(typeof(Platforms), Platform[0]);
+                        string[] templateParts = template.Split(';');
+                        Platforms platformEnum = (Platforms)Enum.Parse(typeof(Platforms), templateParts[0]);
                         if (platformEnum == Platforms.AMD64 || platformEnum == Platforms.Intel64 || platformEnum == Platforms.x64)
                         {
-                            if (!String.IsNullOrEmpty(Platform[0]))
+                            if (!String.IsNullOrEmpty(templateParts[0]))
                             {
                                 _is64BitMsi = true;
                             }
