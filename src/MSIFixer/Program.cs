@@ -14,7 +14,6 @@ namespace LanraNor.Sharepoint.MSI.Fixer
     {
         static Nullable<bool> _is64BitMsi = null;
         private static string hr = "--------------------------------------------------";
-        // Fields
         private static int _msidbCustomActionTypeInScript = 1024;
         private static int _msidbCustomActionTypeNoImpersonate = 2048;
         private static int _msidbCustomActionTypeDll = 1;
@@ -187,9 +186,7 @@ namespace LanraNor.Sharepoint.MSI.Fixer
         {
             Console.WriteLine("Opening the MSI File: {0}", _msiFileName);
             Console.WriteLine(); 
-            Type typeFromProgID = typeof(WindowsInstaller.Installer);
-            object instance = Activator.CreateInstance(typeFromProgID);
-            _msiInstaller = (WindowsInstaller.Installer)instance;
+            _msiInstaller = (WindowsInstaller.Installer)Activator.CreateInstance(typeof(WindowsInstaller.Installer));
             _msiDatabase = _msiInstaller.OpenDatabase(_msiFileName, MsiOpenDatabaseMode.msiOpenDatabaseModeTransact);
         }
 
@@ -218,8 +215,7 @@ namespace LanraNor.Sharepoint.MSI.Fixer
             while (currentRecord != null)
             {
                 int msiCAType = currentRecord.get_IntegerData(2);
-                int result = msiCAType & _msidbCustomActionTypeInScript;
-                if (result > 0)
+                if ((msiCAType & _msidbCustomActionTypeInScript) > 0)
                 {
                     int modifiedMsiCAType = msiCAType & ~_msidbCustomActionTypeNoImpersonate;
                     Console.WriteLine("Updating the Custom Action with NO_IMPERSONATE bit set to off");
